@@ -482,7 +482,7 @@ namespace ChipStudio
             }
 
             SchemaBlock.SchemaBlockTypes cellType = SchemaBlock.SchemaBlockTypes.DSPCellDiscrete;
-            if (DSPCells[dspIndex].DSPBlocks[cellIndex].Type == DSPCell.CellTypes.Analog)
+            if (DSPCells[dspIndex].DSPBlocks[cellIndex].Type == DSPCell.DSPCellTypes.Analog)
             {
                 cellType = SchemaBlock.SchemaBlockTypes.DSPCellAnalog;
             }

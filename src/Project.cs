@@ -655,6 +655,8 @@ namespace ChipStudio
                 return null;
             }
 
+            Cell.Type = Type;
+
             return Cell;
         }
 
