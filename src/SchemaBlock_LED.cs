@@ -41,7 +41,7 @@ namespace ChipStudio
             List<SchemaBlock_DSPCell> CurrentStageCells = new List<SchemaBlock_DSPCell>();
             CurrentStageCells.AddRange(Blocks);
 
-            if (Option == MainWindow.UpdateOptions.Initialize)
+            if (Option == MainWindow.UpdateOptions.Init)
             {
                 for (int i = 0; i < CurrentStageCells.Count; i++)
                 {
