@@ -243,6 +243,40 @@ namespace ChipStudio
 
         #endregion
         //************************************************************
+        #region DSP cell values
+
+        /// <summary>
+        /// A values file holds one value a non-empty line: exactly ValueSize bytes, hexadecimal
+        /// (0x..) or decimal, the bytes of all the cell's parameters together. Values gets them
+        /// in order; any other line, or no value at all, fails the file.
+        /// </summary>
+        public static bool ParseValuesFile(string File, int ValueSize, out List<byte> Values)
+        {
+            Values = new List<byte>();
+            string[] Lines;
+            try
+            {
+                Lines = System.IO.File.ReadAllLines(File);
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+
+            foreach (string Line in Lines.Where(l => l.Trim().Length != 0))
+            {
+                List<byte> Value = new List<byte>();
+                if (!TryParseBytes(Line, Value) || Value.Count != ValueSize)
+                {
+                    return false;
+                }
+                Values.AddRange(Value);
+            }
+            return Values.Count != 0;
+        }
+
+        #endregion
+        //************************************************************
         #region Numbers
 
         private static IEnumerable<string> SplitValues(string Text)
@@ -254,7 +288,7 @@ namespace ChipStudio
         /// Appends every byte of a list such as "0x00, 0x1C, 12," to Result; false at the first
         /// value that is no byte.
         /// </summary>
-        private static bool TryParseBytes(string Text, List<byte> Result)
+        internal static bool TryParseBytes(string Text, List<byte> Result)
         {
             foreach (string Value in SplitValues(Text))
             {

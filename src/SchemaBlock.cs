@@ -184,6 +184,54 @@ namespace ChipStudio
         {
         }
 
+        #region Anchor lists
+
+        // For the blocks whose anchors are one list, with the counterpart type of each anchor at
+        // the same index.
+
+        protected void UpdateConnectionPoints(List<Anchor> Points)
+        {
+            Visual Schema = Parent as Visual;
+            if (Schema != null)
+            {
+                foreach (Anchor Item in Points)
+                {
+                    Item.UpdateCenterRelativeTo(Schema);
+                }
+            }
+        }
+
+        protected ConnectionNode GetAnchorConnectionNode(List<Anchor> Points, int AnchorNumber)
+        {
+            Anchor Item = Points.Find(p => p.Number == AnchorNumber);
+            return (Item == null) ? null : new ConnectionNode(FullName, AnchorNumber, Item.RelativeCenter, Item.Type);
+        }
+
+        /// <summary>
+        /// A wire from another block may end on the anchors whose counterpart is its type; one
+        /// from this block only on the anchor it started from.
+        /// </summary>
+        protected void ApplyAnchorFilter(List<Anchor> Points, Anchor.Anchors[] CorrespondingAnchors, ConnectionNode Node)
+        {
+            for (int Index = 0; Index < Points.Count; Index++)
+            {
+                if ((FullName != Node.BlockName) ? (Node.AnchorType != CorrespondingAnchors[Index]) : (Node.AnchorNumber != Points[Index].Number))
+                {
+                    Points[Index].IsFilteredOut = true;
+                }
+            }
+        }
+
+        protected void DiscardAnchorFilter(List<Anchor> Points)
+        {
+            foreach (Anchor Item in Points)
+            {
+                Item.IsFilteredOut = false;
+            }
+        }
+
+        #endregion
+
         protected void NotifyPropertyChanged(string PropertyName)
         {
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(PropertyName));

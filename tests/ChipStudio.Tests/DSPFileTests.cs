@@ -118,6 +118,17 @@ namespace ChipStudio.Tests
         }
 
         [Fact]
+        public void ValuesFile_TakesLinesOfExactlyTheCellsBytes()
+        {
+            Assert.True(DSPFile.ParseValuesFile(Write("gain.txt", "0x00, 0x80\n\n1 2\n"), 2, out List<byte> values));
+            Assert.Equal(new byte[] { 0x00, 0x80, 1, 2 }, values);
+
+            Assert.False(DSPFile.ParseValuesFile(Write("long.txt", "0x00, 0x80\n1 2 3\n"), 2, out values));
+            Assert.False(DSPFile.ParseValuesFile(Write("bad.txt", "0x00, 0x100\n"), 2, out values));
+            Assert.False(DSPFile.ParseValuesFile(Write("empty.txt", "\n"), 2, out values));
+        }
+
+        [Fact]
         public void Parsers_FailWithWhatTheyRead()
         {
             string missing = Path.Combine(Folder, "TxBuffer_IC_9.dat");
