@@ -336,7 +336,7 @@ namespace ChipStudio
                     return;
                 }
 
-                SchemaBlock_RDC2_0051 controller = new SchemaBlock_RDC2_0051(moduleType, SchemaBlock.SchemaBlockTypes.Controller);
+                SchemaBlock_RDC2_0051Rev2 controller = new SchemaBlock_RDC2_0051Rev2(moduleType, SchemaBlock.SchemaBlockTypes.Controller);
                 controller.Title = blockTitle;
                 controller.SubTitle = null;
                 controller.SchemaIndex = blockIndex;
@@ -359,7 +359,7 @@ namespace ChipStudio
                     return;
                 }
 
-                SchemaBlock_RDC2_0032 controller = new SchemaBlock_RDC2_0032(moduleType, SchemaBlock.SchemaBlockTypes.Controller);
+                SchemaBlock_RDC2_0051Rev2 controller = new SchemaBlock_RDC2_0051Rev2(moduleType, SchemaBlock.SchemaBlockTypes.Controller);
                 controller.Title = blockTitle;
                 controller.SubTitle = null;
                 controller.SchemaIndex = blockIndex;

@@ -178,7 +178,7 @@ namespace ChipStudio
                 // class makes older files fail to load with that block type.
                 if (BlockParams[UITypeIndex] == Project.TypeSchemaBlock_RDC2_0051)
                 {
-                    SchemaBlock_RDC2_0051 Block = new SchemaBlock_RDC2_0051(BlockParams[BlockModuleTypeIndex], BlockType);
+                    SchemaBlock_RDC2_0051Rev2 Block = new SchemaBlock_RDC2_0051Rev2(BlockParams[BlockModuleTypeIndex], BlockType);
                     Block.Title = BlockParams[BlockTitleIndex];
                     Block.SubTitle = BlockParams[BlockSubTitleIndex];
                     Block.UpperLeftPoint = new Point(BlockX, BlockY);
@@ -215,7 +215,7 @@ namespace ChipStudio
                 } // if (BlockParams[UITypeIndex] == Project.TypeSchemaBlock_RDC2_0051)
                 else if(BlockParams[UITypeIndex] == Project.TypeSchemaBlock_RDC2_0032)
                 {
-                    SchemaBlock_RDC2_0032 Block = new SchemaBlock_RDC2_0032(BlockParams[BlockModuleTypeIndex], BlockType);
+                    SchemaBlock_RDC2_0051Rev2 Block = new SchemaBlock_RDC2_0051Rev2(BlockParams[BlockModuleTypeIndex], BlockType);
                     Block.Title = BlockParams[BlockTitleIndex];
                     Block.SubTitle = BlockParams[BlockSubTitleIndex];
                     Block.UpperLeftPoint = new Point(BlockX, BlockY);

@@ -646,6 +646,35 @@ namespace ChipStudio
             return FunctionList;
         }
 
+        /// <summary>
+        /// The reverse of GetGPIOFunctions; entries past the end of FuncList leave their lines as
+        /// they are. Each selection raises FunctionChanged, so the anchors follow.
+        /// </summary>
+        public override void SetGPIOFunctions(List<int> FuncList)
+        {
+            int FunctionIndex = 0;
+            foreach (List<GPIO> Group in GPIOLines)
+            {
+                foreach (GPIO Line in Group)
+                {
+                    if (FunctionIndex < FuncList.Count)
+                    {
+                        Line.Function.SelectedIndex = FuncList[FunctionIndex];
+                    }
+                    FunctionIndex++;
+                }
+            }
+        }
+
+        /// <summary>
+        /// The boot setup of each speaker configuration, in SpeakerConfigurations order; the
+        /// DSPList of each holds the DSPs in the order of the DSP blocks on the canvas.
+        /// </summary>
+        public SpeakerConf[] GetSpeakerConfigurations()
+        {
+            return AudioConfigs;
+        }
+
         #endregion
         //************************************************************
         #region Anchors

@@ -600,7 +600,7 @@ namespace ChipStudio
                 GPIOLines[GPIOS_GROUP_INDEX][CEC_GPIO_NUM].IsActive = true;
         }
 
-        public List<int> GetGPIOFunctions()
+        public override List<int> GetGPIOFunctions()
         {
             List<int> funcs = new List<int>();
             // GPIOS_GROUP_INDEX is 0, so this walks groups 0 to 2: 16 pins, 3 bus interfaces and 3
@@ -622,7 +622,7 @@ namespace ChipStudio
         /// FuncList is indexed by ConnectionPoint.Number, so it needs at least 22 entries, in the
         /// layout GetGPIOFunctions produces. A shorter list throws.
         /// </summary>
-        public void SetGPIOFunctions(List<int> FuncList)
+        public override void SetGPIOFunctions(List<int> FuncList)
         {
             foreach (GPIO adress in GPIOLines[GPIOS_GROUP_INDEX])
             {
