@@ -680,6 +680,7 @@ namespace ChipStudio
                                 {
                                     DeleteBlockConnections(block.FullName);
                                     ProjectField.Children.RemoveAt(i);
+                                    DSPCellsSetChanged(UpdateOptions.Remove);
                                     break;
                                 }
                                 (block as SchemaBlock_DSPCell).SetCellDescription(CellList[newCellIndex]);
@@ -789,6 +790,7 @@ namespace ChipStudio
             if (ProjectField.IsMouseOver && ActiveSchemaElementIndex != -1)
             {
                 ISchemaElement element = ProjectField.Children[ActiveSchemaElementIndex] as ISchemaElement;
+                UIElement controllerBlock = (ControllerIndex != -1) ? ProjectField.Children[ControllerIndex] : null;
                 bool isDSPCellRemoved = false;
                 bool isDSPRemoved = false;
 
@@ -831,6 +833,11 @@ namespace ChipStudio
                 }
 
                 ProjectField.Children.RemoveAt(ActiveSchemaElementIndex);
+                // Removing the element and its connections shifts the children after them.
+                if (ControllerIndex != -1)
+                {
+                    ControllerIndex = ProjectField.Children.IndexOf(controllerBlock);
+                }
 
                 if (isDSPCellRemoved)
                 {
@@ -1163,6 +1170,7 @@ namespace ChipStudio
                 // Runs once after all elements are placed, so that every LED receives the full
                 // list of DSP cells.
                 DSPCellsSetChanged(UpdateOptions.Init);
+                DSPsSetChanged(UpdateOptions.Init);
                 UpdateControllerBootGpios();
                 CheckUSBMonitorState();
                 return;
@@ -1391,7 +1399,7 @@ namespace ChipStudio
                 if (controller != null && controller.IsHWConnected)
                 {
                     // The plug monitor is stopped for the whole download. ProcessFinished restarts
-                    // it once the driver reports the end.
+                    // it once the driver reports the end; it restarts here when no image is made.
                     USBMonitor.Stop();
                     List<byte> image;
                     if (BootImage.Make(ProjectField.Children, out image) == BootImage.ErrorCodes.OK)
@@ -1399,6 +1407,10 @@ namespace ChipStudio
                         ProgressBar.Owner = this;
                         ProgressBar.Show();
                         ControllerDriver.DownloadStart(ref image, controller.MemoryPageSize);
+                    }
+                    else
+                    {
+                        USBMonitor.Start();
                     }
                 }
                 else

@@ -42,6 +42,15 @@ namespace ChipStudio
 
         public event PropertyChangedEventHandler PropertyChanged;
 
+        /// <summary>
+        /// The frame that shows the selection keeps its width, so selecting moves no anchor.
+        /// </summary>
+        protected SchemaBlock()
+        {
+            BorderThickness = new Thickness(2);
+            BorderBrush = Brushes.Transparent;
+        }
+
         public string ElementType
         {
             get { return ElementType_Block; }
@@ -91,8 +100,7 @@ namespace ChipStudio
             set
             {
                 isselected = value;
-                BorderBrush = Brushes.RoyalBlue;
-                BorderThickness = new Thickness(value ? 2 : 0);
+                BorderBrush = value ? Brushes.RoyalBlue : Brushes.Transparent;
             }
         }
 
