@@ -17,5 +17,14 @@ namespace ChipStudio.Tests
                 Assert.Equal(DataTransfer.TransferTypes.Clear, type);
             }
         }
+
+        [Fact]
+        public void CellTypeTryParse_TakesOnlyExactTypeNames()
+        {
+            Assert.True(DSPCell.TryParse("Discrete", out DSPCell.DSPCellTypes type));
+            Assert.Equal(DSPCell.DSPCellTypes.Discrete, type);
+            Assert.False(DSPCell.TryParse("discrete", out type));
+            Assert.False(DSPCell.TryParse("1", out type));
+        }
     }
 }
