@@ -55,6 +55,7 @@ namespace ChipStudio.Tests
             Assert.Equal(1024, transfers[0].Address);
             Assert.Equal(0, transfers[0].AddressIncrement);
             Assert.Equal(new byte[] { 0x00, 0x1C, 0xFF }, transfers[0].Data);
+            Assert.Equal(DataTransfer.TransferTypes.Write, transfers[1].Type);
             Assert.Equal(0x081C, transfers[1].Address);
             Assert.Equal(1, transfers[1].AddressIncrement);
             Assert.Equal(2, transfers[1].Size);
@@ -71,7 +72,9 @@ namespace ChipStudio.Tests
             Assert.Equal(12, volume.Parameters[0].Address);
             Assert.Equal(4, volume.Parameters[0].Size);
             Assert.Equal(new byte[] { 0x00, 0x80, 0x00, 0x00 }, volume.Parameters[0].Data);
+            Assert.Equal("Bypass_1", volume.Parameters[1].Name);
             Assert.Equal(13, volume.Parameters[1].Address);
+            Assert.Equal(new byte[] { 0x00, 0x00, 0x00, 0x01 }, volume.Parameters[1].Data);
             Assert.False(cells[1].IsControllable);
             Assert.Empty(cells[1].Parameters);
         }
@@ -89,6 +92,7 @@ namespace ChipStudio.Tests
             Assert.Equal(0xF403, transfers[1].Address);
             Assert.Equal(new byte[] { 0x01 }, transfers[1].Data);
             Assert.All(transfers, t => Assert.Equal(DataTransfer.TransferTypes.Write, t.Type));
+            Assert.All(transfers, t => Assert.Equal(0, t.AddressIncrement));
 
             // A codec (core 5) has one address byte.
             Assert.True(DSPFile.ParseSigmaStudioDatFile(tx, 5, out transfers));
@@ -115,6 +119,8 @@ namespace ChipStudio.Tests
             Assert.Equal(new byte[] { 0x01, 0x02, 0x03, 0x04 }, transfers[2].Data);
             Assert.Equal(0x01, transfers[3].Address);
             Assert.Equal(new byte[] { 0x11 }, transfers[3].Data);
+            Assert.All(transfers, t => Assert.Equal(DataTransfer.TransferTypes.Write, t.Type));
+            Assert.All(transfers, t => Assert.Equal(0, t.AddressIncrement));
         }
 
         [Fact]
