@@ -42,6 +42,7 @@ namespace ChipStudio.Tests
       </Algorithm>
     </Module>
     <Module><CellName>Label</CellName></Module>
+    <Module><CellName>Mute</CellName><ModuleParameter><Name>mute</Name><Address>20</Address><Size>1</Size><Data>0x01</Data></ModuleParameter></Module>
   </IC>
 </Schematic>";
 
@@ -61,7 +62,7 @@ namespace ChipStudio.Tests
             Assert.Equal(2, transfers[1].Size);
             Assert.Equal(new byte[] { 0x00, 0x1C }, transfers[1].Data);
 
-            Assert.Equal(2, cells.Count);
+            Assert.Equal(3, cells.Count);
             DSPCell volume = cells[0];
             Assert.Equal("Volume", volume.Title);
             Assert.True(volume.IsControllable);
@@ -77,6 +78,8 @@ namespace ChipStudio.Tests
             Assert.Equal(new byte[] { 0x00, 0x00, 0x00, 0x01 }, volume.Parameters[1].Data);
             Assert.False(cells[1].IsControllable);
             Assert.Empty(cells[1].Parameters);
+            Assert.Equal(DSPCell.DSPCellTypes.Analog, cells[2].Type);
+            Assert.False(cells[2].IsBypassable);
         }
 
         [Fact]
