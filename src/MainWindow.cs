@@ -643,6 +643,7 @@ namespace ChipStudio
             }
             else
             {
+                UIElement controllerBlock = (ControllerIndex != -1) ? ProjectField.Children[ControllerIndex] : null;
                 (DSPCellsTree.Items[dspIndex] as TreeViewItem).Items.Clear();
 
                 // Replace discards every previous cell of this DSP, along with its blocks and
@@ -692,6 +693,12 @@ namespace ChipStudio
                         // The list is then rebuilt from CellList by the AddRange below.
                         DSPCells[dspIndex].DSPBlocks.RemoveAt(cellIndex);
                     }
+                }
+
+                // Removing cells and their connections shifts the children after them.
+                if (ControllerIndex != -1)
+                {
+                    ControllerIndex = ProjectField.Children.IndexOf(controllerBlock);
                 }
             }
 
@@ -1297,6 +1304,10 @@ namespace ChipStudio
 
         private void NewComboProjectPrepare()
         {
+            // A new combo project has no file yet, and the fresh parts list keeps the selector
+            // resets below from opening part projects of the previous combo.
+            UserComboProject = null;
+            UpdateComboProjectsParts();
             ComboProjectReset();
             NewProjectPrepare();
         }
@@ -1369,6 +1380,8 @@ namespace ChipStudio
             DSPCells.Clear();
             DSPCellsTree.Items.Clear();
             ClearControllerIndex();
+            ActiveBlockValueReset();
+            IsComboModeAllowed = true;
             if (ComboMode)
             {
                 ComboPartProjectName.Text = "";

@@ -174,6 +174,8 @@ namespace ChipStudio
                 previousEventBlockIndex = 0;
             }
 
+            // Project saves DefaultEventBlockIndex, so it follows the restored index.
+            DefaultEventBlockIndex = previousEventBlockIndex;
             EventBlockSelector.SelectedIndex = previousEventBlockIndex;
             EventBlockSelector.SelectionChanged += EventBlockSelector_SelectionChanged;
         }
