@@ -16,6 +16,8 @@ namespace ChipStudio
     ///               the controller's GetGPIOFunctions
     ///   regulation  pin flags (2): bit n set when pin n is an input the firmware polls (an
     ///               RDC2-0051 or RDC2-0032 block; 0 for a Reflex)
+    ///   pixel, CEC  flags (1): bit 0 set when the pixel strip is on, bit 1 when CEC is on (0
+    ///               for a Reflex)
     ///   start delay active (1), timer prescaler (2), timer reload (2)
     ///   DSPs        count (1), then each DSP block in canvas order:
     ///               core ID (1), controller line of its I2C or SPI wire (1), bus (1),
@@ -26,7 +28,8 @@ namespace ChipStudio
     ///   controls    count (1), then each potentiometer, button or switch wired to a DSP cell:
     ///               controller pin (1), type (1: 0 potentiometer, 1 button, 2 switch),
     ///               index of the cell's DSP in the DSP list (1), cell anchor (1: 0 regulation,
-    ///               1 enable), parameter count (1), each parameter's address (2) and size (1),
+    ///               1 enable), paths (1: bit n set when path n is chosen; 0 for a cell with
+    ///               no paths), parameter count (1), each parameter's address (2) and size (1),
     ///               value count (2), then the values (regulation or enable table, each value
     ///               the bytes of all parameters together)
     ///   LEDs        count (1), then each LED wired to the controller: controller pin (1), index
@@ -87,6 +90,8 @@ namespace ChipStudio
                 RegulationFlags |= RegulationGPIO[Pin] ? (1 << Pin) : 0;
             }
             AddNumber(Image, RegulationFlags, 2);
+            SchemaBlock_RDC2_0051Rev2 Rev2 = Controller as SchemaBlock_RDC2_0051Rev2;
+            Image.Add((byte)((Rev2?.PixelSettings.IsEnabled == true ? 1 : 0) | (Rev2?.CECSettings?.IsEnabled == true ? 2 : 0)));
 
             bool IsDelayActive;
             int DelayIndex, TimPSC, TimARR;
@@ -158,6 +163,9 @@ namespace ChipStudio
                 Controls.Add((byte)(Control.BlockType - SchemaBlock.SchemaBlockTypes.Resistor));
                 Controls.Add((byte)DSPs.FindIndex(d => d.Title == CellBlock.SubTitle));
                 Controls.Add((byte)CellNode.AnchorNumber);
+                int[] Paths;
+                CellBlock.GetPaths(out Paths);
+                Controls.Add((byte)Enumerable.Range(0, Paths.Length).Sum(n => Paths[n] << n));
                 Controls.Add((byte)CellBlock.Cell.Parameters.Count);
                 foreach (DSPCellParameter Parameter in CellBlock.Cell.Parameters)
                 {
