@@ -83,14 +83,14 @@ namespace ChipStudio
             Image.Add((byte)Functions.Count);
             Image.AddRange(Functions.Select(f => (byte)f));
 
+            SchemaBlock_RDC2_0051Rev2 Rev2 = Controller as SchemaBlock_RDC2_0051Rev2;
             int RegulationFlags = 0;
-            bool[] RegulationGPIO = (Controller as SchemaBlock_RDC2_0051Rev2)?.GetRegulationGPIO() ?? new bool[0];
+            bool[] RegulationGPIO = Rev2?.GetRegulationGPIO() ?? new bool[0];
             for (int Pin = 0; Pin < RegulationGPIO.Length; Pin++)
             {
                 RegulationFlags |= RegulationGPIO[Pin] ? (1 << Pin) : 0;
             }
             AddNumber(Image, RegulationFlags, 2);
-            SchemaBlock_RDC2_0051Rev2 Rev2 = Controller as SchemaBlock_RDC2_0051Rev2;
             Image.Add((byte)((Rev2?.PixelSettings.IsEnabled == true ? 1 : 0) | (Rev2?.CECSettings?.IsEnabled == true ? 2 : 0)));
 
             bool IsDelayActive;
@@ -123,7 +123,7 @@ namespace ChipStudio
                 DSP.GetParameters(out Transfers, out Cells);
                 Image.Add(DSP.CoreID);
                 Image.Add((byte)BusLine);
-                Image.Add((Controller as SchemaBlock_RDC2_0051Rev2)?.GetInterfaceNum((byte)BusLine) ?? 0);
+                Image.Add(Rev2?.GetInterfaceNum((byte)BusLine) ?? 0);
                 Image.Add((byte)ControllerLine(Wires, Controller, DSP, DSP_CS_ANCHOR));
                 Image.Add(DSP.BusAddress);
                 AddTransfers(Image, Transfers);
