@@ -643,6 +643,8 @@ namespace ChipStudio
             }
             else
             {
+                // The removals below shift the children, so the selection is cleared first.
+                SelectElement(null);
                 UIElement controllerBlock = (ControllerIndex != -1) ? ProjectField.Children[ControllerIndex] : null;
                 (DSPCellsTree.Items[dspIndex] as TreeViewItem).Items.Clear();
 
