@@ -1651,7 +1651,7 @@ namespace ChipStudio
 
             if (ComboProjectType == COMBO_TYPE_BOOT_LINES)
             {
-                if (BootLinesStateSelector.SelectedIndex != -1)
+                if (BootLinesCountSelector.SelectedIndex != -1)
                 {
                     // One part per state row. Example: 1 line gives 2 parts, 3 lines give 8, and 4
                     // lines give 16.

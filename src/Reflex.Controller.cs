@@ -446,6 +446,11 @@ namespace ChipStudio
         {
             List<DataTransfer> NewData;
             bool IsSucssessCompleted = true;
+            // With no DSP block there is no DSP to take the file.
+            if (DSPSelector.SelectedIndex == -1)
+            {
+                return DataFileSelector.ProcessResult.FailedAndClear;
+            }
             byte CoreID = DSPSelectorList.DSP_IDs[DSPSelector.SelectedIndex];
             if (CoreID == 4 || CoreID == 5)
             {
@@ -548,9 +553,9 @@ namespace ChipStudio
 
             if (GPIONumber != -1)
             {
-                GPIOLines[GPIOS_GROUP_2_INDEX][GPIONumber].ConnectionPoint.Type = GPIOAnchor[NewFunctionIndex];
+                GPIOLines[GPIOS_GROUP_2_INDEX][GPIONumber].ConnectionPoint.Type = (GPIOTitle == LEDGpioTitle) ? LEDAnchor[NewFunctionIndex] : GPIOAnchor[NewFunctionIndex];
 
-                CorrespondingAnchors[GPIOS_GROUP_2_INDEX][GPIONumber] = GPIOCorrespondingAnchor[NewFunctionIndex];
+                CorrespondingAnchors[GPIOS_GROUP_2_INDEX][GPIONumber] = (GPIOTitle == LEDGpioTitle) ? LEDAnchor[NewFunctionIndex] : GPIOCorrespondingAnchor[NewFunctionIndex];
             }
         }
 

@@ -115,9 +115,10 @@ namespace ChipStudio
                         EventBlocks.RemoveAt(p);
                         EventBlockSelectorList.RemoveAt(p);
 
-                        // If the removed entry was selected, fall back to the first entry. Later
-                        // entries shift down by one, or by two if the removed cell was bypassable.
-                        if (previousEventBlockIndex == p)
+                        // If an entry of the removed cell was selected, fall back to the first
+                        // entry. Later entries shift down by one, or by two if the removed cell was
+                        // bypassable.
+                        if (previousEventBlockIndex == p || (DoubleDSPElementLose && previousEventBlockIndex == p + 1))
                         {
                             previousEventBlockIndex = 0;
                         }
@@ -148,6 +149,11 @@ namespace ChipStudio
                         {
                             previousEventBlockIndex--;
                         }
+                    }
+                    // The regulation entry of a bypassable last cell moves to the entry before it too.
+                    else if (previousEventBlockIndex == EventBlocks.Count - 2 && EventBlocks[EventBlocks.Count - 1].ModuleType == BypassableDSPCell_Module)
+                    {
+                        previousEventBlockIndex--;
                     }
 
                     if (EventBlocks[EventBlocks.Count - 1].ModuleType == BypassableDSPCell_Module)

@@ -834,14 +834,14 @@ namespace ChipStudio
                 CorrespondingAnchors[GPIOI_GROUP_INDEX][i] = GPIOInterfaceCorrespondingAnchor[i][NewFunctionIndex];
 
                 // Enabling a bus sets its pins to the bus function index (3 for I2C, 4 for SPI)
-                // and locks them. The handler is unhooked first so this forced selection does not
-                // run the pin-change logic or rewrite the pin anchors.
+                // and locks them. The forced selection runs the pin-change logic, so the pin anchors
+                // follow the bus function; the handler is unhooked after it while the bus holds the pins.
                 if (NewFunctionIndex != 0)
                 {
                     foreach (int index in GPIOInterface_Lines[i])
                     {
-                        GPIOLines[GPIOS_GROUP_INDEX][index].FunctionChanged -= GPIOFunction_Changed;
                         GPIOLines[GPIOS_GROUP_INDEX][index].Function.SelectedIndex = GPIOInterface_FunctionIndex[i];
+                        GPIOLines[GPIOS_GROUP_INDEX][index].FunctionChanged -= GPIOFunction_Changed;
                         GPIOLines[GPIOS_GROUP_INDEX][index].IsActive = false;
                     }
                 }
