@@ -183,7 +183,7 @@ namespace ChipStudio
                     Block.SubTitle = BlockParams[BlockSubTitleIndex];
                     Block.UpperLeftPoint = new Point(BlockX, BlockY);
 
-                    ISchemaElement NewBlock = Block as ISchemaElement;
+                    ISchemaElement NewBlock = Block;
                     // The GPIO lines are read first. They stop at the first line whose first field
                     // is not an integer, which is why the StartUpDelay line must be saved after
                     // them.
@@ -220,7 +220,7 @@ namespace ChipStudio
                     Block.SubTitle = BlockParams[BlockSubTitleIndex];
                     Block.UpperLeftPoint = new Point(BlockX, BlockY);
 
-                    ISchemaElement NewBlock = Block as ISchemaElement;
+                    ISchemaElement NewBlock = Block;
                     NewBlock = this.ConvertFileRegionToController(FileRegion, ref NewBlock);
 
                     int StartupDelayIndex = -1;
@@ -250,7 +250,7 @@ namespace ChipStudio
                     Block.SubTitle = BlockParams[BlockSubTitleIndex];
                     Block.UpperLeftPoint = new Point(BlockX, BlockY);
                     
-                    ISchemaElement NewBlock = Block as ISchemaElement;
+                    ISchemaElement NewBlock = Block;
                     // Both converters change the same block object. The controller result is
                     // replaced, but its GPIO settings remain on Block.
                     NewBlock = this.ConvertFileRegionToController(FileRegion, ref NewBlock);
@@ -299,7 +299,7 @@ namespace ChipStudio
             }
             else if(FileRegion[RegionHeaderLineIndex].IndexOf(ElementType_Connection) != -1)
             {
-                Connection VragConnection = new Connection();
+                Connection NewConnection = new Connection();
 
                 // Exactly two node lines are read, at indices 1 and 2, whatever number of nodes
                 // was saved. Node fields are, in order: block name, anchor number, anchor type, X,
@@ -339,10 +339,10 @@ namespace ChipStudio
 
                     ConnectionNode Node = new ConnectionNode(NodeParams[NodeNameIndex], Number,
                         new LinePoint(){X = PointX, Y = PointY}, AnchorType);
-                    VragConnection.AddNode(Node);
+                    NewConnection.AddNode(Node);
                 } // for (int i = 1; i < (1 + 2); i++)
 
-                return VragConnection;
+                return NewConnection;
             } // else if(FileRegion[RegionHeaderLineIndex] == StudioFile.ElementType_Connection)
 
             return Element;
@@ -388,7 +388,7 @@ namespace ChipStudio
 
                 if(DSPParams[DSPPropertyTypeIndex] == Project.DSPPropertyTransfer)
                 {
-                    DataTransfer Transfer = this.GetDSPTrasferFromString(DSPParams);
+                    DataTransfer Transfer = this.GetDSPTransferFromString(DSPParams);
                     if(Transfer == null)
                     {
                         return null;
@@ -510,7 +510,7 @@ namespace ChipStudio
             // default event block index and the rest are data bytes.
             String[] Params = StudioFile.ConvertFileFieldToValues(FileRegion[BlockFirstComponentLineIndex]);
             List<byte> LEDData = new List<byte>();
-            int DefVistaBlockIndex;
+            int DefaultEventBlockIndex;
 
             for(int j = 1; j < Params.Length; j++)
             {
@@ -524,13 +524,13 @@ namespace ChipStudio
                 LEDData.Add(NumData);
             } // for(int j = 1; j < Params.Length; j++)
 
-            bool IsDefVistaBlockIndexValid = int.TryParse(Params[0], out DefVistaBlockIndex);
-            if(!IsDefVistaBlockIndexValid)
+            bool IsDefaultEventBlockIndexValid = int.TryParse(Params[0], out DefaultEventBlockIndex);
+            if(!IsDefaultEventBlockIndexValid)
             {
                 return null;
             }
 
-            Block.DefaultEventBlockIndex = DefVistaBlockIndex;
+            Block.DefaultEventBlockIndex = DefaultEventBlockIndex;
             Block.SetData(ref LEDData);
 
             return Block;
@@ -548,16 +548,16 @@ namespace ChipStudio
                 {
                     // Each USB info line carries exactly 10 device names after VID, PID and
                     // manufacturer, which makes 14 fields. This matches USBParamsCount.
-                    USBDeviceInfo USBInfo = new USBDeviceInfo(10);
+                    USBDeviceInfo USBInfo = new USBDeviceInfo(SchemaBlock_Reflex.SPEAKER_CONFIGURATION_COUNT);
 
                     USBInfo.VID = Property[USBVIDIndex];
                     USBInfo.PID = Property[USBPIDIndex];
                     USBInfo.Manufacturer = Property[USBManufactIndex];
 
-                    for(int j = 0; j < 10; j++)
+                    for(int j = 0; j < SchemaBlock_Reflex.SPEAKER_CONFIGURATION_COUNT; j++)
                     {
                         USBInfo.DeviceNames[j] = Property[USBDevName1Index + j];
-                    } // for(int j = 0; j < 10; j++)
+                    } // for(int j = 0; j < SchemaBlock_Reflex.SPEAKER_CONFIGURATION_COUNT; j++)
 
                     Block.SetUSBInfo(ref USBInfo);
                 } // if(Property[0] == Project.USBInfoProperty)
@@ -571,7 +571,7 @@ namespace ChipStudio
         /// then the data. Data follows only for Write and Poll. For example, a Write of size 3 is 5
         /// + 3 = 8 fields: "Transfer,Write,16,1,3,10,20,30".
         /// </summary>
-        private DataTransfer GetDSPTrasferFromString(params string[] Input)
+        private DataTransfer GetDSPTransferFromString(params string[] Input)
         {
             DataTransfer Transfer;
 
@@ -711,7 +711,7 @@ namespace ChipStudio
             foreach (ConnectionNode iNode in SchConnect.Nodes)
             {
                 // the params of all nodes are converted from the connection to a file format
-                string[] NodeParams = new string[5];
+                string[] NodeParams = new string[ConNodeParamsCount];
                 NodeParams[NodeNameIndex] = iNode.BlockName;
                 NodeParams[NodeAnchorNumberIndex] = iNode.AnchorNumber.ToString();
                 NodeParams[NodeAnchorTypeIndex] = iNode.AnchorType.ToString();
@@ -727,7 +727,7 @@ namespace ChipStudio
         private void ConvertSchemaBlockToFileRegion(SchemaBlock Block, ref List<string> FileRegion)
         {
             // block params
-            string[] BlockParams = new string[7];
+            string[] BlockParams = new string[BlockParamsCount];
             // The runtime class name is stored as the UI type, and the loader matches it against
             // the TypeSchemaBlock_* resources.
             BlockParams[UITypeIndex] = Block.GetType().Name;
@@ -755,7 +755,7 @@ namespace ChipStudio
                 if(BlockParams[UITypeIndex] == Project.TypeSchemaBlock_REFLEX)
                 {
                     SchemaBlock_Reflex ReflexBlock = Block as SchemaBlock_Reflex;
-                    USBDeviceInfo USBInfo = new USBDeviceInfo(10);
+                    USBDeviceInfo USBInfo = new USBDeviceInfo(SchemaBlock_Reflex.SPEAKER_CONFIGURATION_COUNT);
                     ReflexBlock.GetUSBInfo(out USBInfo);
 
                     // The USB line begins with "USBInfo", so the GPIO reader stops at it and the
@@ -766,10 +766,10 @@ namespace ChipStudio
                     BlockParams[USBPIDIndex] = USBInfo.PID;
                     BlockParams[USBManufactIndex] = USBInfo.Manufacturer;
 
-                    for(int i = 0; i < 10; i++)
+                    for(int i = 0; i < SchemaBlock_Reflex.SPEAKER_CONFIGURATION_COUNT; i++)
                     {
                         BlockParams[USBDevName1Index + i] = USBInfo.DeviceNames[i];
-                    } // for(int i = 0; i < 10; i++)
+                    } // for(int i = 0; i < SchemaBlock_Reflex.SPEAKER_CONFIGURATION_COUNT; i++)
 
                     FileRegion.Add(StudioFile.ConvertValueToFileField(string.Join(StudioFile.ValueSplitter, BlockParams)));
                 } // if(BlockParams[UITypeIndex] == Project.TypeSchemaBlock_REFLEX)
@@ -799,7 +799,7 @@ namespace ChipStudio
                 foreach(DataTransfer newTransfer in Transfers)
                 {
                     // The array grows by Size only for Write and Poll, which matches what
-                    // GetDSPTrasferFromString expects to read. For example, a Write of size 4
+                    // GetDSPTransferFromString expects to read. For example, a Write of size 4
                     // gives 5 + 4 = 9 fields.
                     int DataCount = TransferParamsCount;
                     if ((newTransfer.Type == DataTransfer.TransferTypes.Write) ||
