@@ -445,27 +445,27 @@ namespace ChipStudio
         private DataFileSelector.ProcessResult ParseBootFile(string BootFile)
         {
             List<DataTransfer> NewData;
-            bool IsSucssessCompleted = true;
+            bool IsSuccessfullyCompleted = true;
             // With no DSP block there is no DSP to take the file.
             if (DSPSelector.SelectedIndex == -1)
             {
                 return DataFileSelector.ProcessResult.FailedAndClear;
             }
             byte CoreID = DSPSelectorList.DSP_IDs[DSPSelector.SelectedIndex];
-            if (CoreID == 4 || CoreID == 5)
+            if (CoreID == SchemaBlock_DSP.SIGMA_DAT_CORE_ID || CoreID == SchemaBlock_DSP.CODEC_DAT_CORE_ID)
             {
                 // Parse DAT file
                 if (!DSPFile.ParseSigmaStudioDatFile(BootFile, CoreID, out NewData))
                 {
-                    IsSucssessCompleted = false;
+                    IsSuccessfullyCompleted = false;
                 }
             }
-            else if(CoreID == 6)
+            else if(CoreID == SchemaBlock_DSP.PUREPATH_CORE_ID)
             {
                 // Parse PPSCFG file
                 if (!DSPFile.ParsePurePathStudioCFGFile(BootFile, out NewData))
                 {
-                    IsSucssessCompleted = false;
+                    IsSuccessfullyCompleted = false;
                 }
             }
             else
@@ -474,11 +474,11 @@ namespace ChipStudio
                 List<DSPCell> Cells;
                 if(!DSPFile.ParseSigmaStudioXMLFile(BootFile, CoreID, out NewData, out Cells))
                 {
-                    IsSucssessCompleted = false;
+                    IsSuccessfullyCompleted = false;
                 }
             }
 
-            if (!IsSucssessCompleted)
+            if (!IsSuccessfullyCompleted)
             {
                 // A failed parse that still produced transfers returns FailedAndSave, and one that
                 // produced none returns FailedAndClear. In both cases the stored BootSequence is

@@ -48,9 +48,9 @@ namespace ChipStudio
             { PCM5142_Module, 6 }, { PCM5242_Module, 6 }
         };
 
-        private const byte SIGMA_DAT_CORE_ID = 4;
-        private const byte CODEC_DAT_CORE_ID = 5;
-        private const byte PUREPATH_CORE_ID = 6;
+        internal const byte SIGMA_DAT_CORE_ID = 4;
+        internal const byte CODEC_DAT_CORE_ID = 5;
+        internal const byte PUREPATH_CORE_ID = 6;
 
         private const string XMLFileFilter = "SigmaStudio XML export (*.xml)|*.xml";
         private const string DATFileFilter = "SigmaStudio DAT export (TxBuffer_*.dat)|TxBuffer_*.dat";
