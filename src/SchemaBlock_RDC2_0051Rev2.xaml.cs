@@ -253,12 +253,12 @@ namespace ChipStudio
         /// </summary>
         private static readonly int[] DelayPSC = new int[]
         {
-            (int)(599), (int)(2399), (int)(2399), (int)(5999), (int)(5999), (int)(8999), (int)(11999), (int)(14999)
+            599, 2399, 2399, 5999, 5999, 8999, 11999, 14999
         };
 
         private static readonly int[] DelayARR = new int[]
         {
-            (int)(399), (int)(999), (int)(1999), (int)(3999), (int)(7999), (int)(7999), (int)(7999), (int)(7999)
+            399, 999, 1999, 3999, 7999, 7999, 7999, 7999
         };
 
         private static readonly int[] STREAMER_CTRL_GPIOS = new int[] { 0, 9, 11, 12, 13, 14, 15 };
@@ -374,7 +374,7 @@ namespace ChipStudio
                 // On F042 streamers, the pins in STREAMER_CTRL_GPIOS are locked because the
                 // streamer uses them.
                 if (ModuleType == Streamer_F042_ADAU || ModuleType == Streamer_F042_PCM)
-                    newLine.IsActive = (Array.IndexOf(STREAMER_CTRL_GPIOS, i) != -1 ? false : true);
+                    newLine.IsActive = Array.IndexOf(STREAMER_CTRL_GPIOS, i) == -1;
                 GPIOLines[GPIOS_GROUP_INDEX].Add(newLine);
                 CorrespondingAnchors[GPIOS_GROUP_INDEX].Add(GPIOCorrespondingAnchor[i][0]);
             }
@@ -448,13 +448,13 @@ namespace ChipStudio
             if (ModuleType == Streamer_L433_Module)
             {
                 GpioIBox.IsEnabled = false;
-                GPIOLines[DSPI_GROUP_INDEX][0].IsEnabled = false;
+                GPIOLines[DSPI_GROUP_INDEX][DSPI_I2C_INDEX].IsEnabled = false;
             }
             else if (ModuleType != RDC2_0051Rev2_Module)
             {
                 GpioIBox.IsEnabled = false;
-                GPIOLines[DSPI_GROUP_INDEX][1].IsEnabled = false;
-                GPIOLines[DSPI_GROUP_INDEX][2].IsEnabled = false;
+                GPIOLines[DSPI_GROUP_INDEX][DSPI_SPI_INDEX].IsEnabled = false;
+                GPIOLines[DSPI_GROUP_INDEX][DSPI_SPI_CS_INDEX].IsEnabled = false;
             }
 
             if (ModuleType != Streamer_L433_Module)
@@ -608,9 +608,9 @@ namespace ChipStudio
             // matches ConnectionPoint.Number, which SetGPIOFunctions relies on.
             for (int i = 0; i < GPIOS_GROUP_INDEX + F042_GPIO_GROUPS_COUNT; i++)
             {
-                foreach (GPIO adress in GPIOLines[i])
+                foreach (GPIO line in GPIOLines[i])
                 {
-                    funcs.Add(adress.Function.SelectedIndex);
+                    funcs.Add(line.Function.SelectedIndex);
                 }
             }
 
@@ -624,23 +624,23 @@ namespace ChipStudio
         /// </summary>
         public override void SetGPIOFunctions(List<int> FuncList)
         {
-            foreach (GPIO adress in GPIOLines[GPIOS_GROUP_INDEX])
+            foreach (GPIO line in GPIOLines[GPIOS_GROUP_INDEX])
             {
                 // Setting SelectedIndex fires FunctionChanged, so the connection-point types and
                 // the interface pin locks are rebuilt as if the user had chosen each value.
-                adress.Function.SelectedIndex = FuncList[adress.ConnectionPoint.Number];
+                line.Function.SelectedIndex = FuncList[line.ConnectionPoint.Number];
             }
 
-            foreach (GPIO adress in GPIOLines[GPIOI_GROUP_INDEX])
+            foreach (GPIO line in GPIOLines[GPIOI_GROUP_INDEX])
             {
-                adress.Function.SelectedIndex = FuncList[adress.ConnectionPoint.Number];
+                line.Function.SelectedIndex = FuncList[line.ConnectionPoint.Number];
             }
 
             // Setting an interface line here can force its pins to a bus function, so the pin
             // values set earlier can be overwritten. The final state depends on this order.
-            foreach (GPIO adress in GPIOLines[DSPI_GROUP_INDEX])
+            foreach (GPIO line in GPIOLines[DSPI_GROUP_INDEX])
             {
-                adress.Function.SelectedIndex = FuncList[adress.ConnectionPoint.Number];
+                line.Function.SelectedIndex = FuncList[line.ConnectionPoint.Number];
             }
         }
 
@@ -700,21 +700,21 @@ namespace ChipStudio
         {
             if(BootType != -1)
             {
-                if(BootType == 0 && BootGpioCount != -1)
+                if(BootType == MainWindow.COMBO_TYPE_BOOT_LINES && BootGpioCount != -1)
                 {
                     for (int i = 0; i < BootGpioCount; i++)
                     {
                         // The pin's function is cleared before the pin is deactivated, so no role
                         // remains on a pin the user can no longer edit.
-                        GPIOLines[0][BOOT_GPIONumbers[i]].Function.SelectedIndex = GPIO_NOT_ACTIVE_STRING_INDEX;
-                        GPIOLines[0][BOOT_GPIONumbers[i]].IsActive = false;
+                        GPIOLines[GPIOS_GROUP_INDEX][BOOT_GPIONumbers[i]].Function.SelectedIndex = GPIO_NOT_ACTIVE_STRING_INDEX;
+                        GPIOLines[GPIOS_GROUP_INDEX][BOOT_GPIONumbers[i]].IsActive = false;
                     }
                 }
-                else if (BootType == 1)
+                else if (BootType == MainWindow.COMBO_TYPE_STREAM_LR)
                 {
                     EnableStreamLR();
                 }
-                else if (BootType == 2)
+                else if (BootType == MainWindow.COMBO_TYPE_STREAM_LR_BCLK)
                 {
                     EnableStreamLR();
                     EnableStreamBCLK();
@@ -787,8 +787,8 @@ namespace ChipStudio
             int Index;
             if(int.TryParse(GPIOTitle, out Index))
             {
-                LineFunction_Changed(GPIOLines[0][Index], NewFunctionIndex);
-                GPIOLines[0][Index].ConnectionPoint.Type = GPIOAnchor[Index][NewFunctionIndex];
+                LineFunction_Changed(GPIOLines[GPIOS_GROUP_INDEX][Index], NewFunctionIndex);
+                GPIOLines[GPIOS_GROUP_INDEX][Index].ConnectionPoint.Type = GPIOAnchor[Index][NewFunctionIndex];
                 CorrespondingAnchors[GPIOS_GROUP_INDEX][Index] = GPIOCorrespondingAnchor[Index][NewFunctionIndex];
                 // Pins 3 to 5 can be touch inputs on boards other than L433. Choosing touch on any
                 // of them frees the stream LR pin, and it is enabled again only when no touch pin
@@ -829,14 +829,14 @@ namespace ChipStudio
             int i;
             if ((i = Array.IndexOf(GPIOInterface_Titles, GPIOTitle)) != -1)
             {
-                LineFunction_Changed(GPIOLines[1][i], NewFunctionIndex);
-                GPIOLines[1][i].ConnectionPoint.Type = GPIOInterfaceAnchor[i][NewFunctionIndex];
+                LineFunction_Changed(GPIOLines[GPIOI_GROUP_INDEX][i], NewFunctionIndex);
+                GPIOLines[GPIOI_GROUP_INDEX][i].ConnectionPoint.Type = GPIOInterfaceAnchor[i][NewFunctionIndex];
                 CorrespondingAnchors[GPIOI_GROUP_INDEX][i] = GPIOInterfaceCorrespondingAnchor[i][NewFunctionIndex];
 
                 // Enabling a bus sets its pins to the bus function index (3 for I2C, 4 for SPI)
                 // and locks them. The forced selection runs the pin-change logic, so the pin anchors
                 // follow the bus function; the handler is unhooked after it while the bus holds the pins.
-                if (NewFunctionIndex != 0)
+                if (NewFunctionIndex != GPIO_NOT_ACTIVE_STRING_INDEX)
                 {
                     foreach (int index in GPIOInterface_Lines[i])
                     {
@@ -866,8 +866,8 @@ namespace ChipStudio
             int i;
             if ((i = Array.IndexOf(DSPInterface_Titles, GPIOTitle)) != -1)
             {
-                LineFunction_Changed(GPIOLines[2][i], NewFunctionIndex);
-                GPIOLines[2][i].ConnectionPoint.Type = InterfaceAnchor[i][NewFunctionIndex];
+                LineFunction_Changed(GPIOLines[DSPI_GROUP_INDEX][i], NewFunctionIndex);
+                GPIOLines[DSPI_GROUP_INDEX][i].ConnectionPoint.Type = InterfaceAnchor[i][NewFunctionIndex];
                 CorrespondingAnchors[DSPI_GROUP_INDEX][i] = InterfaceCorrespondingAnchor[i][NewFunctionIndex];
             }
         }
@@ -877,7 +877,7 @@ namespace ChipStudio
         {
             // Only index 0, "not active", takes the line off the schematic; every other function
             // can be wired.
-            Line.IsConnectable = (NewFunctionIndex == GPIO_NOT_ACTIVE_STRING_INDEX) ? false : true;
+            Line.IsConnectable = NewFunctionIndex != GPIO_NOT_ACTIVE_STRING_INDEX;
         }
 
         #region IDisposable Members
