@@ -101,7 +101,7 @@ namespace ChipStudio
                 {
                     if (CurrentStageCells[p].Title + CurrentStageCells[p].SubTitle != EventBlocks[p].Title + EventBlocks[p].SubTitle)
                     {
-                        bool DoubleDSPElementLose = false;
+                        bool TwoEntriesRemoved = false;
 
                         // The enable entry at p+1 is removed before p, so that index p+1 still
                         // refers to it.
@@ -109,7 +109,7 @@ namespace ChipStudio
                         {
                             EventBlocks.RemoveAt(p + 1);
                             EventBlockSelectorList.RemoveAt(p + 1);
-                            DoubleDSPElementLose = true;
+                            TwoEntriesRemoved = true;
                         }
 
                         EventBlocks.RemoveAt(p);
@@ -118,7 +118,7 @@ namespace ChipStudio
                         // If an entry of the removed cell was selected, fall back to the first
                         // entry. Later entries shift down by one, or by two if the removed cell was
                         // bypassable.
-                        if (previousEventBlockIndex == p || (DoubleDSPElementLose && previousEventBlockIndex == p + 1))
+                        if (previousEventBlockIndex == p || (TwoEntriesRemoved && previousEventBlockIndex == p + 1))
                         {
                             previousEventBlockIndex = 0;
                         }
@@ -126,7 +126,7 @@ namespace ChipStudio
                         {
                             previousEventBlockIndex--;
 
-                            if (DoubleDSPElementLose)
+                            if (TwoEntriesRemoved)
                             {
                                 previousEventBlockIndex--;
                             }
@@ -352,10 +352,10 @@ namespace ChipStudio
                 List<LEDStateTemplate> Copy = new List<LEDStateTemplate>();
                 for (int i = 0; i < LEDStatesList.Count; i++)
                 {
-                    LEDStateTemplate lst = new LEDStateTemplate();
-                    lst.Number = i;
-                    lst.ActiveState = LEDStatesList[i].ActiveState;
-                    Copy.Add(lst);
+                    LEDStateTemplate StateTemplate = new LEDStateTemplate();
+                    StateTemplate.Number = i;
+                    StateTemplate.ActiveState = LEDStatesList[i].ActiveState;
+                    Copy.Add(StateTemplate);
                 }
 
                 LEDStatesWindow statesconfigwindow = new LEDStatesWindow(Title, Copy);
@@ -386,10 +386,10 @@ namespace ChipStudio
         /// </summary>
         private void AddNewLEDStateTemplate(int Number)
         {
-            LEDStateTemplate lst = new LEDStateTemplate();
-            lst.Number = Number;
-            lst.ActiveState = 0;
-            LEDStatesList.Add(lst);
+            LEDStateTemplate StateTemplate = new LEDStateTemplate();
+            StateTemplate.Number = Number;
+            StateTemplate.ActiveState = 0;
+            LEDStatesList.Add(StateTemplate);
         }
 
         #endregion
