@@ -1164,7 +1164,7 @@ namespace ChipStudio
                         else if (typeName == TypeSchemaBlock_DSPCell)
                         {
                             int dspIndex = GetDSPIndexInListByName(block.SubTitle);
-                            int cellIndex = GetDSPCellIndexInDSPListByName(dspIndex, block.Title.ToString());
+                            int cellIndex = GetDSPCellIndexInDSPListByName(dspIndex, block.Title);
                             (block as SchemaBlock_DSPCell).SetCellDescription(DSPCells[dspIndex].DSPBlocks[cellIndex]);
                         }
 

@@ -42,27 +42,27 @@ namespace ChipStudio
             // type other than Resistor or Key is set up as a switch.
             if (BlockType == SchemaBlockTypes.Resistor)
             {
-                ConnectionPointsList[0].Type = Anchor.Anchors.FromPOTToADC;
-                CorrespondingAnchors[0] = Anchor.Anchors.FromADCToPOT;
-                ConnectionPointsList[1].Type = Anchor.Anchors.FromPOTKeySwitchToDSPCell;
-                CorrespondingAnchors[1] = Anchor.Anchors.FromDSPCellToPOTKeySwitch;
+                ConnectionPointsList[TO_CONTROLLER_POINT_INDEX].Type = Anchor.Anchors.FromPOTToADC;
+                CorrespondingAnchors[TO_CONTROLLER_POINT_INDEX] = Anchor.Anchors.FromADCToPOT;
+                ConnectionPointsList[TO_DSP_CELL_POINT_INDEX].Type = Anchor.Anchors.FromPOTKeySwitchToDSPCell;
+                CorrespondingAnchors[TO_DSP_CELL_POINT_INDEX] = Anchor.Anchors.FromDSPCellToPOTKeySwitch;
             }
             else
                 if (BlockType == SchemaBlockTypes.Key)
                 {
-                    ConnectionPointsList[0].Type = Anchor.Anchors.FromKeyToController;
-                    CorrespondingAnchors[0] = Anchor.Anchors.FromControllerToKey;
-                    ConnectionPointsList[1].Type = Anchor.Anchors.FromPOTKeySwitchToDSPCell;
-                    CorrespondingAnchors[1] = Anchor.Anchors.FromDSPCellToPOTKeySwitch;
+                    ConnectionPointsList[TO_CONTROLLER_POINT_INDEX].Type = Anchor.Anchors.FromKeyToController;
+                    CorrespondingAnchors[TO_CONTROLLER_POINT_INDEX] = Anchor.Anchors.FromControllerToKey;
+                    ConnectionPointsList[TO_DSP_CELL_POINT_INDEX].Type = Anchor.Anchors.FromPOTKeySwitchToDSPCell;
+                    CorrespondingAnchors[TO_DSP_CELL_POINT_INDEX] = Anchor.Anchors.FromDSPCellToPOTKeySwitch;
                 }
                 else
                 {
-                    ConnectionPointsList[0].Type = Anchor.Anchors.FromSwitchToController;
-                    CorrespondingAnchors[0] = Anchor.Anchors.FromControllerToSwitch;
-                    ConnectionPointsList[1].Type = Anchor.Anchors.FromPOTKeySwitchToDSPCell;
-                    CorrespondingAnchors[1] = Anchor.Anchors.FromDSPCellToPOTKeySwitch;
+                    ConnectionPointsList[TO_CONTROLLER_POINT_INDEX].Type = Anchor.Anchors.FromSwitchToController;
+                    CorrespondingAnchors[TO_CONTROLLER_POINT_INDEX] = Anchor.Anchors.FromControllerToSwitch;
+                    ConnectionPointsList[TO_DSP_CELL_POINT_INDEX].Type = Anchor.Anchors.FromPOTKeySwitchToDSPCell;
+                    CorrespondingAnchors[TO_DSP_CELL_POINT_INDEX] = Anchor.Anchors.FromDSPCellToPOTKeySwitch;
                 }
-            ConnectionPointsList[1].Margin = new Thickness(30,0,0,0); //little crutch
+            ConnectionPointsList[TO_DSP_CELL_POINT_INDEX].Margin = new Thickness(30,0,0,0); //little crutch
             ConnectionPoints.ItemsSource = ConnectionPointsList;
         }
 
@@ -83,8 +83,7 @@ namespace ChipStudio
             if (connectionPoint.Number == AnchorNumber)
             {
               // The node carries the point's center from the last UpdateConnectionPoints call.
-              ConnectionNode Node = new ConnectionNode(FullName, AnchorNumber, connectionPoint.RelativeCenter, connectionPoint.Type);
-              return Node;
+              return new ConnectionNode(FullName, AnchorNumber, connectionPoint.RelativeCenter, connectionPoint.Type);
             }
           // Reached when no point has this number, so callers get null.
           return null;
